@@ -38,7 +38,7 @@ public abstract class AdminWindow : Form
         // The prompt is asked for from the background thread of Busy, so it is passed to the UI
         // thread with Invoke and waits for the answer.
         admin.AskPassword = prompt =>
-            Invoke(() => PasswordDialog.AskOnce(this, "Admin password", prompt));
+            (string?)Invoke(new Func<string?>(() => PasswordDialog.AskOnce(this, "Admin password", prompt)));
         // Closing is refused while work runs, so the background work never finishes against a
         // disposed window.
         FormClosing += (_, e) => { if (_busy) e.Cancel = true; };

@@ -49,7 +49,7 @@ public sealed class CloseChoiceDialog : Form
 		using CloseChoiceDialog dialog = new();
 		// Exit is returned only when its button is checked; any other state means the tray.
 		return dialog.ShowDialog(owner) == DialogResult.OK
-			? (dialog._exit.Checked ? CloseAction.Exit : CloseAction.MinimizeToTray, dialog._remember.Checked)
+			? (dialog._exit.Checked ? CloseAction.Exit : CloseAction.Tray, dialog._remember.Checked)
 			: null;
 	}
 }

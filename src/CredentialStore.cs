@@ -79,7 +79,7 @@ public static class CredentialStore
         {
             // The buffer no longer holds the secret once the credential is stored.
             Marshal.Copy(new byte[data.Length], 0, blob, data.Length);
-            Array.Clear(data);
+            Array.Clear(data, 0, data.Length);
             Marshal.FreeHGlobal(blob);
         }
     }

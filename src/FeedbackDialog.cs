@@ -264,7 +264,7 @@ public sealed class FeedbackDialog : Form
         _sending = true;
         _cancel.Enabled = _send.Enabled = false;
         UseWaitCursor = true;
-        ScreenReader.Speak(this, "Sending...", interruptFirst: true);
+        ScreenReader.Speak(this, "Sending...", interrupt: true);
 
         // The dialog stays responsive while this waits.
         string? failure = await Feedback.SendAsync(SelectedKind, name, email, message,
@@ -286,4 +286,12 @@ public sealed class FeedbackDialog : Form
         // is allowed.
         DialogResult = DialogResult.OK;
     }
+}
+
+/// <summary>What the feedback is about; sent to the site in lower case as its type.</summary>
+public enum FeedbackKind
+{
+    Suggestion,
+    Problem,
+    Comment,
 }

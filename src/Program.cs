@@ -6,6 +6,8 @@ static class ApplicationConfiguration
         // Must run before any window is created, or it throws.
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
 
+#if NETCOREAPP
         System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
+#endif
     }
 }

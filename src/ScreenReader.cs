@@ -50,11 +50,17 @@ public static class ScreenReader
         {
             // ImportantMostRecent lets a newer interrupting message replace pending ones; All
             // queues every message in order.
+            // In a local function that is never inlined: where the runtime has no UI Automation
+            // notifications (Mono), naming those types throws when the method is first called,
+            // and that must happen inside this try.
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            void Raise() =>
             target.AccessibilityObject.RaiseAutomationNotification(
                 System.Windows.Forms.Automation.AutomationNotificationKind.Other,
                 interrupt ? System.Windows.Forms.Automation.AutomationNotificationProcessing.ImportantMostRecent
                           : System.Windows.Forms.Automation.AutomationNotificationProcessing.All,
                 text);
+            Raise();
         }
         catch (Exception) { /* No screen reader present - nothing to announce. */ }
     }

@@ -32,7 +32,7 @@ public sealed class ServerFile
 public sealed class Preferences
 {
     /// <summary>What happens when a new screenful of text arrives.</summary>
-    public ReadingMode Reading { get; set; } = ReadingMode.None;
+    public ReadingMode Reading { get; set; } = ReadingMode.Smart;
 
     public bool ReadShortcutsOnOpen { get; set; }
 
@@ -100,20 +100,22 @@ public sealed class Preferences
 /// </summary>
 public enum ReadingMode
 {
-    None,
-    ChangeBeep,
-    ChangeBeepAndSpeech,
+    Smart,
+    LastLine,
+    Everything,
 }
 
+/// <summary>Where the edit command opens a file: TalkTerm's accessible editor or nano.</summary>
 public enum EditCommandTarget
 {
-    TalkTerm,
-    Server,
+    AccessibleEditor,
+    Nano,
 }
 
+/// <summary>What the window's close button does: ask, hide in the tray, or exit.</summary>
 public enum CloseAction
 {
-    ExitTalkTerm,
-    KeepUsing,
-    MinimizeToTray,
+    Ask,
+    Tray,
+    Exit,
 }

@@ -1,145 +1,181 @@
-using System.Windows.Forms;
+using System.Drawing;
+using Renci.SshNet;
 
 namespace TalkTerm;
 
 /// <summary>
-/// Manage the users with accounts on the server: list them, remove admin (sudo) rights, delete
-/// accounts, and show a user's SSH keys.
+/// The Users window: everyone with an account on the server, with a way to
+/// remove their admin rights or delete them, and to see their login keys.
 /// </summary>
 public sealed class ServerUsersWindow : AdminWindow
 {
-    /// <summary>Did this get rid of our own login user's only key, so the caller should log out.</summary>
+    private List<ServerUser> _users = [];
+
+    /// <summary>True when the keys window opened from here reported that a login key was removed.</summary>
     public bool RemovedLoginKey { get; private set; }
 
-    List<ServerUser> _users = new();
-
-    /// <summary>
-    /// Private; callers go through Show, which reports RemovedLoginKey once the dialog closes.
-    /// </summary>
-    ServerUsersWindow(ServerAdmin admin) : base(admin, "Users on the server")
+    private ServerUsersWindow(ServerAdmin admin)
+        : base(admin, "Users on the server")
     {
         List.AccessibleName = "Users";
         List.Columns.Add("User", 140);
         List.Columns.Add("Full name", 170);
         List.Columns.Add("Admin (sudo)", 110);
         List.Columns.Add("Home folder", 230);
-        Info.Text = "People with accounts on this server. You're logged in as " + admin.LoginUser
-                    + ". Changing other users needs admin rights; TalkTerm asks for your sudo password when needed and doesn't save it.";
 
-        var keysBtn = Btn("View &keys...", ViewKeysAsync);
-        var adminBtn = Btn("Remove &admin rights...", RemoveAdminAsync);
-        var deleteBtn = Btn("&Delete user...", DeleteAsync);
-        var refreshBtn = Btn("&Refresh", LoadAsync);
-        Build("&Users:", [keysBtn, adminBtn, deleteBtn, refreshBtn]);
+        Info.Text = $"People with accounts on this server. You're logged in as {admin.LoginUser}. " +
+            "Changing other users needs admin rights; TalkTerm asks for your sudo password when needed and doesn't save it.";
 
+        var viewKeys = Btn("View &keys...", ViewKeysAsync);
+        var removeAdmin = Btn("Remove &admin rights...", RemoveAdminAsync);
+        var delete = Btn("&Delete user...", DeleteAsync);
+        var refresh = Btn("&Refresh", LoadAsync);
+        Build("&Users:", viewKeys, removeAdmin, delete, refresh);
+
+        // Delete deletes the selected user; Enter shows their keys.
         List.KeyDown += async (_, e) =>
         {
-            if (e.KeyCode == Keys.Delete) { e.SuppressKeyPress = true; await DeleteAsync(); }
-            else if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; await ViewKeysAsync(); }
+            if (e.KeyCode == Keys.Delete)
+            {
+                e.SuppressKeyPress = true;
+                await DeleteAsync();
+            }
+            else if (e.KeyCode == Keys.Enter)
+            {
+                e.SuppressKeyPress = true;
+                await ViewKeysAsync();
+            }
         };
-        // Marking Enter as an input key lets it reach the KeyDown handler above rather than being
-        // handled as a dialog key.
+        // Mark Enter as an input key so the list's KeyDown handler receives it instead of the form
+        // handling it first.
         List.PreviewKeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) e.IsInputKey = true; };
 
+        // Load once the window is showing, rather than while the constructor
+        // is still running, because the list is fetched over SSH.
         Shown += async (_, _) => await LoadAsync();
     }
 
-    ServerUser? Selected => List.SelectedItems.Count > 0 ? List.SelectedItems[0].Tag as ServerUser : null;
+    private ServerUser? Selected => List.SelectedItems.Count > 0
+        ? List.SelectedItems[0].Tag as ServerUser
+        : null;
 
-    async Task LoadAsync()
+    private async Task LoadAsync()
     {
-        // Remember the selected row so a refresh keeps the user's place; with nothing selected,
-        // start at the first row.
+        // Remember the selected row before the reload so the same position can be selected again.
+        // With nothing selected, the first row is used.
         var keep = List.SelectedIndices.Count > 0 ? List.SelectedIndices[0] : 0;
         List<ServerUser>? users = null;
-        // users is only assigned inside the lambda, so it's used only when Busy reports success.
-        // On failure the old list stays as it was.
-        if (!await Busy("Getting the user list...", () => { users = Admin.ListUsers(); })) { List.Focus(); return; }
+        // Busy reports failure by returning false. The list on screen is then left as it was, and
+        // focus goes back to it.
+        if (!await Busy("Getting the user list...", () => users = Admin.ListUsers()))
+        {
+            List.Focus();
+            return;
+        }
+
+        // This is reached only after Busy succeeded, by which point the lambda has filled users.
         _users = users!;
         List.BeginUpdate();
         List.Items.Clear();
         foreach (var u in _users)
         {
-            // "(you)" is display text only; Tag holds the ServerUser, so nothing reads the name
-            // back from the row.
+            // The row text gets " (you)" added, so code that needs the account name reads it from
+            // Tag and never from the row text.
             var item = new ListViewItem(u.Name == Admin.LoginUser ? u.Name + " (you)" : u.Name) { Tag = u };
-            item.SubItems.AddRange(new[] { u.FullName, u.IsAdmin ? "Yes" : "No", u.Home });
+            item.SubItems.AddRange([u.FullName, u.IsAdmin ? "Yes" : "No", u.Home]);
             List.Items.Add(item);
         }
         List.EndUpdate();
         SelectRow(keep);
         List.Focus();
+
         var admins = _users.Count(u => u.IsAdmin);
         Say($"{_users.Count} {(_users.Count == 1 ? "user" : "users")}, {admins} with admin rights.");
     }
 
-    async Task ViewKeysAsync()
+    private async Task ViewKeysAsync()
     {
-        var u = Selected;
-        if (u is null) return;
-        // Once set, RemovedLoginKey is never cleared, so a later key view can't undo the request
-        // to log out.
+        if (Selected is not { } u) return;
         if (ServerKeysWindow.Show(this, Admin, u.Name)) RemovedLoginKey = true;
         List.Focus();
+        // Nothing here is awaited. This line only lets the method keep the Task-returning shape
+        // that Btn takes.
         await Task.CompletedTask;
     }
 
-    async Task RemoveAdminAsync()
+    private async Task RemoveAdminAsync()
     {
-        var u = Selected;
-        if (u is null) return;
-        if (!u.IsAdmin) { MessageBox.Show(this, u.Name + " doesn't have admin rights.", "TalkTerm", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
+        if (Selected is not { } u) return;
+        if (!u.IsAdmin)
+        {
+            MessageBox.Show(this, $"{u.Name} doesn't have admin rights.", "TalkTerm", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return;
+        }
+        // Refuse to remove the logged-in account's own rights, which could leave this session
+        // without sudo.
         if (u.Name == Admin.LoginUser)
         {
             MessageBox.Show(this, "That's you. TalkTerm won't take away your own admin rights, so you can't lock yourself out.",
                 "TalkTerm", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
-        if (MessageBox.Show(this,
-                $"Take away {u.Name}'s admin rights?\n\nThey'll be removed from: {string.Join(", ", u.AdminGroups)}. " +
-                "They can still log in, but can't use sudo. Anything already running as root isn't stopped.",
-                "Remove admin rights - TalkTerm", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2)
-            != DialogResult.Yes) return;
-        // On failure Busy returns false, so the list isn't reloaded and nothing is announced.
-        if (!await Busy("Removing " + u.Name + "'s admin rights...", () => Admin.RemoveAdmin(u))) return;
+
+        // The default button is No, so pressing Enter on the prompt does not take rights away.
+        var ok = MessageBox.Show(this,
+            $"Take away {u.Name}'s admin rights?\n\nThey'll be removed from: {string.Join(", ", u.AdminGroups)}. " +
+            "They can still log in, but can't use sudo. Anything already running as root isn't stopped.",
+            "Remove admin rights - TalkTerm", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
+        if (ok != DialogResult.Yes) return;
+
+        if (!await Busy($"Removing {u.Name}'s admin rights...", () => Admin.RemoveAdmin(u))) return;
         Log.Info("Removed a user's admin rights.");
         await LoadAsync();
-        Say(u.Name + " no longer has admin rights.");
+        Say($"{u.Name} no longer has admin rights.");
     }
 
-    async Task DeleteAsync()
+    private async Task DeleteAsync()
     {
-        var u = Selected;
-        if (u is null) return;
+        if (Selected is not { } u) return;
+        // The logged-in account is never offered for deletion.
         if (u.Name == Admin.LoginUser)
         {
             MessageBox.Show(this, "That's the account you're logged in with. TalkTerm won't delete it.",
                 "TalkTerm", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
-        var choice = DeleteUserDialog.Ask(this, u,
-            onlyAdminLeft: u.IsAdmin && _users.Count(x => x.IsAdmin) == 1 && Admin.LoginUser != "root");
+
+        // This flag only decides whether the dialog shows the "only admin" warning. It is false
+        // when logged in as root, since root keeps full access whoever else is an admin.
+        var onlyAdmin = u.IsAdmin && _users.Count(x => x.IsAdmin) == 1 && Admin.LoginUser != "root";
+        var choice = DeleteUserDialog.Ask(this, u, onlyAdmin);
         if (choice is null) return;
-        // Read before LoadAsync rebuilds the list. Selected was non-null, so there is a selected
-        // index. Reselecting the same index lands on the row that followed the deleted user.
+        var (home, running) = choice.Value;
+
+        // Capture the row index before the reload, while the deleted user is still selected. The
+        // row that moves up into that place is then selected afterwards.
         var index = List.SelectedIndices[0];
+        // Stays empty when the server reports nothing, so the message box gets no "The server
+        // said" section.
         var notes = "";
-        // notes stays "" if DeleteUser isn't reached, and the server's text is shown only when it
-        // is non-empty.
-        if (!await Busy("Deleting " + u.Name + "...", () => notes = Admin.DeleteUser(u, choice.Value.Home, choice.Value.EndSessions))) return;
+        if (!await Busy($"Deleting {u.Name}...", () => notes = Admin.DeleteUser(u, home, running))) return;
         Log.Info("Deleted a user on a server.");
         await LoadAsync();
         SelectRow(index);
-        var said = u.Name + " is deleted" + (choice.Value.Home ? ", with their home folder" : "") + ".";
-        Say(said);
-        MessageBox.Show(this, said + (notes.Length > 0 ? "\n\nThe server said:\n" + notes : ""), "TalkTerm", MessageBoxButtons.OK, MessageBoxIcon.Information);
+
+        var message = $"{u.Name} is deleted{(home ? ", with their home folder" : "")}.";
+        Say(message);
+        MessageBox.Show(this, message + (notes.Length > 0 ? "\n\nThe server said:\n" + notes : ""),
+            "TalkTerm", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
-    /// <summary>Open the users window; true means the caller should log out (we deleted our own login user's last key).</summary>
+    /// <summary>
+    /// Modal; the return value tells the caller whether any login key was removed while this window
+    /// was open.
+    /// </summary>
     public static bool Show(IWin32Window owner, ServerAdmin admin)
     {
-        using var w = new ServerUsersWindow(admin);
-        w.ShowDialog(owner);
-        return w.RemovedLoginKey;
+        using var window = new ServerUsersWindow(admin);
+        window.ShowDialog(owner);
+        return window.RemovedLoginKey;
     }
 }

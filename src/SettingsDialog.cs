@@ -400,7 +400,9 @@ public sealed class SettingsDialog : Form
             using var dlg = new FolderBrowserDialog
             {
                 Description = "Choose the folder with connect.mp3 and disconnect.mp3",
+#if NETCOREAPP
                 UseDescriptionForTitle = true
+#endif
             };
             if (dlg.ShowDialog(this) == DialogResult.OK) path = dlg.SelectedPath;
         }

@@ -283,3 +283,10 @@ public static class Sounds
         return mem.ToArray();
     }
 }
+
+/// <summary>The moments TalkTerm plays a sound for.</summary>
+public enum SoundEvent
+{
+    Connect,
+    Disconnect,
+}

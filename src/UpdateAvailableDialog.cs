@@ -102,3 +102,11 @@ internal static class UpdateErrors
         _ => ex.Message,
     };
 }
+
+/// <summary>What the person chose in the update offer.</summary>
+public enum UpdateChoice
+{
+    Install,
+    Later,
+    Skip,
+}
