@@ -3,3 +3,4 @@
 set -e
 cd "$(dirname "$0")"
 gcc -shared -fPIC -O2 -o libadvapi32.so advapi32.c
+gcc -shared -fPIC -O2 -o libwinmm.so winmm.c
