@@ -18,6 +18,7 @@ public sealed class MainForm : Form
 
     // The novice terminal: what the server prints, read-only, and a box for commands.
     private readonly Panel _terminalPanel = new() { Dock = DockStyle.Fill, Visible = false };
+    private readonly Panel _novicePanel = new() { Dock = DockStyle.Fill };
     private readonly TextBox _output = new()
     {
         Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill,
@@ -26,9 +27,28 @@ public sealed class MainForm : Form
     };
     private readonly TextBox _command = new() { Dock = DockStyle.Fill, AccessibleName = "Command" };
 
+    // The advanced terminal, and full-screen programs in either mode: every key goes to the server.
+    private readonly TerminalBox _screenBox = new()
+    {
+        Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill,
+        WordWrap = false, MaxLength = int.MaxValue, BackColor = SystemColors.Window, Visible = false,
+        Font = new Font(FontFamily.GenericMonospace, 10f), AccessibleName = "Terminal",
+    };
+    private readonly List<string> _history = [];
+    private bool _review;
+    private OutputReader? _reader;
+    private readonly System.Windows.Forms.Timer _quiet = new() { Interval = 400 };
+
     private readonly ToolStripStatusLabel _status = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
     private readonly ToolStripMenuItem _connectItem = new("&Connect") { ShortcutKeyDisplayString = "Enter" };
-    private readonly ToolStripMenuItem _disconnectItem = new("&Disconnect") { ShortcutKeys = Keys.Control | Keys.D, Enabled = false };
+    private readonly ToolStripMenuItem _disconnectItem = new("&Disconnect") { ShortcutKeys = Keys.Control | Keys.Shift | Keys.D, Enabled = false };
+
+    private readonly ToolStripMenuItem _nanoItem = new("Edit a file with &nano...");
+    private readonly ToolStripMenuItem _filesMenu = new("Server &files");
+    private readonly NotifyIcon _tray = new() { Text = "TalkTerm", Icon = SystemIcons.Application };
+    private bool _exiting;
+    /// <summary>The shell's working directory as it reports it (OSC 7).</summary>
+    private string? _cwd;
 
     private SshSession? _session;
     private Terminal? _terminal;
@@ -77,19 +97,51 @@ public sealed class MainForm : Form
         {
             if (e.KeyCode != Keys.Enter) return;
             e.SuppressKeyPress = true;
-            SendCommand(_command.Text);
+            string line = _command.Text;
             _command.Clear();
+            if (EditCommands.EditTarget(line) is { } file) Edit(file);
+            else SendCommand(line);
         };
-        _terminalPanel.Controls.Add(_output);
-        _terminalPanel.Controls.Add(new Label { Text = "&Output:", Dock = DockStyle.Top, AutoSize = true });
-        _terminalPanel.Controls.Add(commandRow);
+        _novicePanel.Controls.Add(_output);
+        _novicePanel.Controls.Add(new Label { Text = "&Output:", Dock = DockStyle.Top, AutoSize = true });
+        _novicePanel.Controls.Add(commandRow);
+        _terminalPanel.Controls.Add(_novicePanel);
+        _terminalPanel.Controls.Add(_screenBox);
+        _screenBox.KeyHandler = TerminalKey;
+        _screenBox.KeyPress += (_, e) =>
+        {
+            e.Handled = true;
+            if (!_review && e.KeyChar >= ' ' && e.KeyChar != (char)127) _session?.Send(e.KeyChar.ToString());
+        };
+        _quiet.Tick += (_, _) => { _quiet.Stop(); _reader?.Pause(); };
 
         var menu = new MenuStrip();
+        var file = new ToolStripMenuItem("&File");
+        _nanoItem.Click += (_, _) => EditWithNano();
+        file.DropDownItems.AddRange([
+            new ToolStripMenuItem("&Settings...", null, (_, _) => ShowSettings()),
+            _nanoItem,
+            new ToolStripMenuItem("&Hide in system tray", null, (_, _) => HideToTray()) { ShortcutKeys = Keys.Control | Keys.Shift | Keys.H },
+            new ToolStripSeparator(),
+            new ToolStripMenuItem("E&xit", null, (_, _) => { _exiting = true; Close(); }),
+        ]);
+        menu.Items.Add(file);
         var server = new ToolStripMenuItem("&Server");
         _connectItem.Click += (_, _) => Connect();
         _disconnectItem.Click += (_, _) => Disconnect(_session is null ? "" : $"Disconnected from {_session.Profile.Name}.");
         server.DropDownItems.AddRange([_connectItem, _disconnectItem]);
         menu.Items.Add(server);
+        menu.Items.Add(_filesMenu);
+        ApplyMenus();
+
+        var trayMenu = new ContextMenuStrip();
+        trayMenu.Items.Add(new ToolStripMenuItem("&Show TalkTerm", null, (_, _) => ShowFromTray()));
+        trayMenu.Items.Add(new ToolStripMenuItem("E&xit", null, (_, _) => { _exiting = true; ShowFromTray(); Close(); }));
+        _tray.ContextMenuStrip = trayMenu;
+        // Enter on the icon in the tray comes as a click.
+        _tray.Click += (_, _) => ShowFromTray();
+        _tray.DoubleClick += (_, _) => ShowFromTray();
+        Resize += (_, _) => { if (WindowState == FormWindowState.Minimized && _prefs.MinimizeToTray) HideToTray(); };
         var status = new StatusStrip();
         status.Items.Add(_status);
 
@@ -102,8 +154,125 @@ public sealed class MainForm : Form
         ReloadServers(0);
         Sounds.EnsureDefaultPack();
         Shown += (_, _) => _serverList.Focus();
-        FormClosing += (_, _) => Disconnect("");
-        FormClosed += (_, _) => { if (Current == this) Current = null; };
+        FormClosing += OnClosing;
+        FormClosed += (_, _) => { _tray.Dispose(); if (Current == this) Current = null; };
+    }
+
+    /// <summary>
+    /// The close button follows Preferences.CloseButton: ask, hide in the tray, or exit. File, Exit
+    /// always exits. Exiting disconnects first.
+    /// </summary>
+    private void OnClosing(object? sender, FormClosingEventArgs e)
+    {
+        if (!_exiting && e.CloseReason == CloseReason.UserClosing)
+        {
+            var action = _prefs.CloseButton;
+            if (action == CloseAction.Ask)
+            {
+                if (CloseChoiceDialog.Ask(this) is not { } choice) { e.Cancel = true; return; }
+                action = choice.Action;
+                if (choice.Remember)
+                {
+                    _prefs.CloseButton = action;
+                    Settings.SavePreferences(_prefs);
+                }
+            }
+            if (action == CloseAction.Tray)
+            {
+                e.Cancel = true;
+                HideToTray();
+                return;
+            }
+        }
+        Disconnect("");
+    }
+
+    private void HideToTray()
+    {
+        _tray.Visible = true;
+        Hide();
+    }
+
+    private void ShowFromTray()
+    {
+        Show();
+        if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+        _tray.Visible = false;
+        Activate();
+    }
+
+    // ---- Settings and the menus they change ---------------------------------
+
+    private void ShowSettings()
+    {
+        if (SettingsDialog.Show(this, _prefs) is not { } changed) return;
+        _prefs = changed;
+        Settings.SavePreferences(_prefs);
+        ApplyMenus();
+        ShowTerminalView();
+    }
+
+    /// <summary>The nano item and the Server files menu, as the preferences have them.</summary>
+    private void ApplyMenus()
+    {
+        _nanoItem.Visible = _prefs.NanoMenuItem;
+        _filesMenu.Visible = _prefs.ServerFilesMenu;
+        _filesMenu.DropDownItems.Clear();
+        foreach (var f in _prefs.ServerFiles)
+            _filesMenu.DropDownItems.Add(new ToolStripMenuItem(f.ToString().Replace("&", "&&"), null,
+                (_, _) => SendToShell(EditCommands.ServerFile(f.Path, _prefs.UseSudo))));
+    }
+
+    /// <summary>Types a command into the shell; says so when there is no connection.</summary>
+    private void SendToShell(string command)
+    {
+        if (_session is null) { MessageBox.Show(this, "Connect to a server first.", "TalkTerm", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
+        SendCommand(command);
+    }
+
+    private void EditWithNano()
+    {
+        if (_session is null) { SendToShell(""); return; }
+        if (NanoDialog.Ask(this, _prefs.UseSudo) is { } answer) SendToShell(EditCommands.Nano(answer.Path, answer.Sudo));
+    }
+
+    /// <summary>
+    /// The edit command: the file over SFTP in the accessible editor, or nano, as the preferences
+    /// say. A relative name is taken from the shell's working directory, else the home folder.
+    /// </summary>
+    private async void Edit(string name)
+    {
+        if (_session is not { } session) return;
+        if (name.Length == 0) { Tell("Type edit and a file name, for example edit notes.txt."); return; }
+        if (_prefs.EditCommand == EditCommandTarget.Nano) { SendCommand(EditCommands.Nano(name, false)); return; }
+        string? cwd = _cwd, path = null;
+        byte[]? content;
+        try
+        {
+            // SFTP starts in the home folder.
+            (path, content) = await Task.Run(() =>
+            {
+                var sftp = session.GetSftp();
+                string p = EditCommands.Resolve(name, cwd, sftp.WorkingDirectory);
+                return (p, sftp.Exists(p) ? sftp.ReadAllBytes(p) : null);
+            });
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "Edit");
+            ShowError($"Could not open {name}:\n{ex.Message}");
+            return;
+        }
+        try
+        {
+            using var editor = new EditorForm(session, path, content);
+            editor.ShowDialog(this);
+        }
+        catch (System.Text.DecoderFallbackException)
+        {
+            ShowError($"{path} isn't a text file TalkTerm can edit. Use nano for it.");
+        }
+        _command.Focus();
     }
 
     private void Say(string text, bool interrupt = true) => ScreenReader.Speak(this, text, interrupt);
@@ -141,7 +310,7 @@ public sealed class MainForm : Form
                 Tell($"Connecting to {server.Name}...");
                 var terminal = new Terminal(24, 80);
                 var session = new SshSession(server, password, AskHostKey);
-                session.Output += text => BeginInvoke(new Action(() => { if (_session == session) terminal.Feed(text); }));
+                session.Output += text => BeginInvoke(new Action(() => { if (_session == session) Feed(text); }));
                 session.Closed += reason => BeginInvoke(new Action(() => { if (_session == session) Disconnect(reason); }));
                 try
                 {
@@ -194,16 +363,133 @@ public sealed class MainForm : Form
     {
         _session = session;
         _terminal = terminal;
-        terminal.LineCommitted += line => _output.AppendText(line + "\r\n");
+        terminal.LineCommitted += line =>
+        {
+            _output.AppendText(line + "\r\n");
+            _history.Add(line);
+            if (_history.Count > 1000) _history.RemoveAt(0);
+        };
+        terminal.AltScreenChanged += _ => ShowTerminalView();
+        terminal.DirectoryChanged += dir => _cwd = dir;
+        _cwd = null;
+        _reader = new OutputReader(terminal, () => _prefs);
+        _reader.Speak += (text, interrupt) => Say(text, interrupt);
         _output.Clear();
+        _history.Clear();
+        _review = false;
         _serverPanel.Visible = false;
         _terminalPanel.Visible = true;
+        ShowTerminalView();
         _connectItem.Enabled = false;
         _disconnectItem.Enabled = true;
         Text = $"{session.Profile.Name} - TalkTerm";
         Sounds.Play(_prefs.SoundPack, SoundEvent.Connect, _prefs.SoundVolume);
         Tell($"Connected to {session.Profile.Name}");
-        _command.Focus();
+    }
+
+    /// <summary>Session output, on the UI thread: into the Terminal, the view and the reading rules.</summary>
+    private void Feed(string text)
+    {
+        if (_terminal is null) return;
+        _terminal.Feed(text);
+        UpdateScreen();
+        _reader?.OutputArrived();
+        _quiet.Stop();
+        _quiet.Start();
+    }
+
+    /// <summary>
+    /// The novice boxes, or the terminal box: for the advanced terminal, and in either mode while a
+    /// full-screen program runs. Follows the preference at connect and whenever it changes.
+    /// </summary>
+    private void ShowTerminalView()
+    {
+        if (_terminal is null) return;
+        bool box = _prefs.AdvancedTerminal || _terminal.AltScreen;
+        _novicePanel.Visible = !box;
+        _screenBox.Visible = box;
+        UpdateScreen(force: true);
+        if (box) _screenBox.Focus(); else _command.Focus();
+    }
+
+    /// <summary>The terminal box: the screen grid while a full-screen program runs, else the lines and the line being edited.</summary>
+    private void UpdateScreen(bool force = false)
+    {
+        if (_terminal is not { } t || !_screenBox.Visible || _review) return;
+        if (t.AltScreen)
+        {
+            if (!t.ScreenDirty && !force) return;
+            t.ScreenDirty = false;
+            var (text, caret) = t.GetScreen();
+            _screenBox.Text = text;
+            _screenBox.Select(caret, 0);
+            return;
+        }
+        string before = _history.Count > 0 ? string.Join("\r\n", _history) + "\r\n" : "";
+        _screenBox.Text = before + t.CurrentLine;
+        _screenBox.Select(before.Length + Math.Min(t.LineCursor, t.CurrentLine.Length), 0);
+        _screenBox.ScrollToCaret();
+    }
+
+    /// <summary>A key in the terminal box: true when it was sent to the server or used here.</summary>
+    private bool TerminalKey(Keys key)
+    {
+        if (key == (Keys.Control | Keys.Shift | Keys.F11))
+        {
+            _review = !_review;
+            Say(_review ? "Review on" : "Review off");
+            if (!_review) UpdateScreen(force: true);
+            return true;
+        }
+        if (key == (Keys.Control | Keys.Shift | Keys.C))
+        {
+            string text = _screenBox.SelectionLength > 0 ? _screenBox.SelectedText
+                : _screenBox.Lines.ElementAtOrDefault(_screenBox.GetLineFromCharIndex(_screenBox.SelectionStart)) ?? "";
+            if (text.Length > 0) Clipboard.SetText(text);
+            Say(text.Length > 0 ? "Copied" : "Nothing to copy");
+            return true;
+        }
+        if (_review || _session is null || (key & Keys.Alt) != 0) return false;
+        string? send = XtermKey(key);
+        if (send is null) return false;
+        _session.Send(send);
+        return true;
+    }
+
+    /// <summary>What an xterm sends for a key that isn't a plain character; null for plain characters.</summary>
+    public static string? XtermKey(Keys key)
+    {
+        Keys code = key & Keys.KeyCode;
+        if ((key & Keys.Control) != 0 && (key & Keys.Shift) == 0 && code >= Keys.A && code <= Keys.Z)
+            return ((char)(code - Keys.A + 1)).ToString();
+        if ((key & Keys.Modifiers & ~Keys.Shift) != 0) return null;
+        return code switch
+        {
+            Keys.Enter => "\r",
+            Keys.Tab => "\t",
+            Keys.Back => "\x7f",
+            Keys.Escape => "\x1b",
+            Keys.Up => "\x1b[A",
+            Keys.Down => "\x1b[B",
+            Keys.Right => "\x1b[C",
+            Keys.Left => "\x1b[D",
+            Keys.Home => "\x1b[H",
+            Keys.End => "\x1b[F",
+            Keys.Insert => "\x1b[2~",
+            Keys.Delete => "\x1b[3~",
+            Keys.PageUp => "\x1b[5~",
+            Keys.PageDown => "\x1b[6~",
+            _ => null,
+        };
+    }
+
+    /// <summary>A text box whose keys go to the server before the form or the box use them.</summary>
+    private sealed class TerminalBox : TextBox
+    {
+        public Func<Keys, bool>? KeyHandler;
+
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData) =>
+            (Visible && KeyHandler?.Invoke(keyData) == true) || base.ProcessCmdKey(ref msg, keyData);
     }
 
     /// <summary>Sends a line typed in the command box, and Enter.</summary>
@@ -215,6 +501,8 @@ public sealed class MainForm : Form
         if (_session is not { } session) return;
         _session = null;
         _terminal = null;
+        _reader = null;
+        _quiet.Stop();
         session.Dispose();
         Sounds.Play(_prefs.SoundPack, SoundEvent.Disconnect, _prefs.SoundVolume);
         _terminalPanel.Visible = false;

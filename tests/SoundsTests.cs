@@ -44,7 +44,7 @@ public class SoundsTests
         Assert.Equal("Beeps", Sounds.AddFromFolder(folder));
         Assert.Equal(["disconnect.wav"], Directory.GetFiles(Path.Combine(Sounds.Dir, "Beeps")).Select(Path.GetFileName));
 
-        string zip = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(folder))!, "Beeps.zip");
+        string zip = Path.Combine(Folder(), "Beeps.zip");
         ZipFile.CreateFromDirectory(Path.GetDirectoryName(folder)!, zip, CompressionLevel.Fastest, includeBaseDirectory: true);
         Assert.Equal("Beeps 2", Sounds.AddFromZip(zip));
         Assert.True(File.Exists(Path.Combine(Sounds.Dir, "Beeps 2", "disconnect.wav")));
