@@ -4,9 +4,12 @@
 set -e
 cd "$(dirname "$0")"
 need=""
-for p in mono-complete xvfb openssh-server sudo gcc; do dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"; done
+for p in mono-complete xvfb openssh-server sudo nano gcc openssl python3 ca-certificates; do dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"; done
 if [ -n "$need" ]; then apt-get update -qq; DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null; fi
 bash stubs/build.sh
+# The stand-in site's certificate, names and installer; the tests start and stop the site itself.
+bash stubs/site.sh setup
+bash stubs/site.sh stop
 dotnet build tests/TalkTerm.Tests.csproj -nologo -v q -o build/tests
 started=""
 if ! [ -f /tmp/talkterm-sshd.pid ] || ! kill -0 "$(cat /tmp/talkterm-sshd.pid)" 2>/dev/null; then started=1; fi

@@ -132,6 +132,13 @@ public sealed class MainForm : Form
         server.DropDownItems.AddRange([_connectItem, _disconnectItem]);
         menu.Items.Add(server);
         menu.Items.Add(_filesMenu);
+        var help = new ToolStripMenuItem("&Help");
+        help.DropDownItems.AddRange([
+            new ToolStripMenuItem("&Check for updates...", null, async (_, _) => await CheckForUpdatesAsync(atStart: false)),
+            new ToolStripMenuItem("Send &feedback...", null, (_, _) => ShowFeedback(FeedbackKind.Suggestion)),
+            new ToolStripMenuItem("&About TalkTerm", null, (_, _) => AboutDialog.ShowAbout(this)),
+        ]);
+        menu.Items.Add(help);
         ApplyMenus();
 
         var trayMenu = new ContextMenuStrip();
@@ -153,7 +160,11 @@ public sealed class MainForm : Form
 
         ReloadServers(0);
         Sounds.EnsureDefaultPack();
-        Shown += (_, _) => _serverList.Focus();
+        Shown += async (_, _) =>
+        {
+            _serverList.Focus();
+            if (_prefs.CheckForUpdates) await CheckForUpdatesAsync(atStart: true);
+        };
         FormClosing += OnClosing;
         FormClosed += (_, _) => { _tray.Dispose(); if (Current == this) Current = null; };
     }
@@ -577,9 +588,70 @@ public sealed class MainForm : Form
         if (MessageBox.Show(this,
                 "Sorry, something went wrong in TalkTerm:\n" + ex.Message + "\n\nWould you like to send a problem report to Syrono?",
                 "TalkTerm", MessageBoxButtons.YesNo, MessageBoxIcon.Error) != DialogResult.Yes) return;
-        var sent = FeedbackDialog.Show(this, FeedbackKind.Problem, _prefs.FeedbackName, _prefs.FeedbackEmail, ex.ToString());
-        if (sent is null) return;
-        (_prefs.FeedbackName, _prefs.FeedbackEmail) = sent.Value;
+        ShowFeedback(FeedbackKind.Problem, ex.ToString());
+    }
+
+    /// <summary>The feedback form, prefilled with the name and email it last sent, which it saves.</summary>
+    private void ShowFeedback(FeedbackKind kind, string error = "")
+    {
+        if (FeedbackDialog.Show(this, kind, _prefs.FeedbackName, _prefs.FeedbackEmail, error) is not { } sent) return;
+        (_prefs.FeedbackName, _prefs.FeedbackEmail) = sent;
         Settings.SavePreferences(_prefs);
+    }
+
+    // ---- Updates -----------------------------------------------------------
+
+    /// <summary>
+    /// Checks the update site off the UI thread. At start a skipped version isn't offered and
+    /// nothing is said when there's no update; from the Help menu it always says what it found.
+    /// </summary>
+    private async Task CheckForUpdatesAsync(bool atStart)
+    {
+        UpdateInfo? info;
+        try
+        {
+            info = await Task.Run(() => Updater.CheckAsync(atStart ? _prefs.SkippedVersion : ""));
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "Update check");
+            if (!atStart) ShowError("Could not check for updates:\n" + UpdateErrors.Friendly(ex));
+            return;
+        }
+        if (info is null)
+        {
+            if (!atStart) MessageBox.Show(this, $"You have the newest version, TalkTerm {Updater.CurrentDisplay}.", "TalkTerm",
+                MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return;
+        }
+        switch (UpdateAvailableDialog.Ask(this, info, _session is not null, offerSkip: atStart))
+        {
+            case UpdateChoice.Skip:
+                _prefs.SkippedVersion = info.Version;
+                Settings.SavePreferences(_prefs);
+                break;
+            case UpdateChoice.Install:
+                Install(info);
+                break;
+        }
+    }
+
+    /// <summary>Downloads the update, starts its installer, and closes TalkTerm (disconnecting first).</summary>
+    private void Install(UpdateInfo info)
+    {
+        if (UpdateDownloadDialog.Download(this, info) is not { } path) return;
+        try
+        {
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = false });
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "Install");
+            ShowError("Could not start the update:\n" + UpdateErrors.Friendly(ex));
+            return;
+        }
+        Log.Info($"Installing TalkTerm {info.Version}.");
+        _exiting = true;
+        Close();
     }
 }

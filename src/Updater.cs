@@ -20,15 +20,18 @@ public static class Updater
         return client;
     }
 
-    /// <summary>What update.json offers when it is newer than this program, else null.</summary>
-    public static async Task<UpdateInfo?> CheckAsync()
+    /// <summary>What update.json offers when it is newer than this program and not the skipped version, else null.</summary>
+    public static async Task<UpdateInfo?> CheckAsync(string skippedVersion = "")
     {
         using var resp = await Http.GetAsync(InfoUrl);
         EnsureSuccess(resp);
         var info = JsonSerializer.Deserialize<UpdateInfo>(await resp.Content.ReadAsStringAsync())
                    ?? throw new JsonException("update.json is empty.");
-        return Parse(info.Version) > Parse(CurrentDisplay) ? info : null;
+        return IsNewer(info, skippedVersion) ? info : null;
     }
+
+    public static bool IsNewer(UpdateInfo info, string skippedVersion = "") =>
+        Parse(info.Version) > Parse(CurrentDisplay) && info.Version != skippedVersion;
 
     /// <summary>
     /// Downloads info.Url into the temp folder, reporting 0-100 percent, and checks it against
@@ -86,9 +89,12 @@ public static class Updater
         throw ex;
     }
 
-    /// <summary>"v1.2.0" or "1.10.3" as a Version; text that isn't a version gives 0.0.</summary>
+    /// <summary>
+    /// "v1.2.0" or "1.10.3" as a Version, with a missing patch as 0 so that 1.2 and 1.2.0 are equal;
+    /// text that isn't a version gives 0.0.0.
+    /// </summary>
     public static Version Parse(string text) =>
-        Version.TryParse(text.Trim().TrimStart('v', 'V'), out var v) ? v : new Version(0, 0);
+        Version.TryParse(text.Trim().TrimStart('v', 'V'), out var v) ? new Version(v.Major, v.Minor, Math.Max(v.Build, 0)) : new Version(0, 0, 0);
 
     /// <summary>Major.minor, with the patch only when it isn't 0: 1.2.0 shows as 1.2.</summary>
     public static string Display(Version v) => v.Build > 0 ? $"{v.Major}.{v.Minor}.{v.Build}" : $"{v.Major}.{v.Minor}";
