@@ -129,7 +129,14 @@ public sealed class MainForm : Form
         var server = new ToolStripMenuItem("&Server");
         _connectItem.Click += (_, _) => Connect();
         _disconnectItem.Click += (_, _) => Disconnect(_session is null ? "" : $"Disconnected from {_session.Profile.Name}.");
-        server.DropDownItems.AddRange([_connectItem, _disconnectItem]);
+        server.DropDownItems.AddRange([
+            _connectItem, _disconnectItem, new ToolStripSeparator(),
+            new ToolStripMenuItem("&Users on the server...", null, (_, _) => ShowUsers()),
+            new ToolStripSeparator(),
+            new ToolStripMenuItem("Create an SSH &key", null, (_, _) => CreateKey()) { ShortcutKeys = Keys.Control | Keys.Shift | Keys.K },
+            new ToolStripMenuItem("&Back up an SSH key...", null, (_, _) => BackUpKey(null)),
+            new ToolStripMenuItem("Res&tore an SSH key from a backup...", null, (_, _) => RestoreKey()),
+        ]);
         menu.Items.Add(server);
         menu.Items.Add(_filesMenu);
         var help = new ToolStripMenuItem("&Help");
@@ -576,10 +583,101 @@ public sealed class MainForm : Form
         var deleteKey = RemoveServerDialog.Ask(this, server, hasKey, others);
         if (deleteKey is null) return;
         if (!hasKey) CredentialStore.Delete(server.CredentialTarget);
+        if (deleteKey == true)
+        {
+            // The backup is offered first; the servers that shared the key switch to password login.
+            if (MessageBox.Show(this, $"Back up the key {server.KeyFile} before deleting it?", "TalkTerm",
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes && !BackUpKey(server.KeyFile)) return;
+            string key = server.KeyFile;
+            KeyTools.DeleteKey(key);
+            foreach (var other in _servers.Where(s => s.KeyFile == key)) other.KeyFile = "";
+            Log.Info("Deleted an SSH key from this PC.");
+        }
         _servers.Remove(server);
         Settings.SaveServers(_servers);
         ReloadServers(index);
         _serverList.Focus();
+    }
+
+    // ---- Users on the server and SSH keys ----------------------------------
+
+    private void ShowUsers()
+    {
+        if (_session is not { } session) { SendToShell(""); return; }
+        if (!ServerUsersWindow.Show(this, new ServerAdmin(session))) return;
+        // The key TalkTerm logged in with is gone from the server: password login from now on.
+        var server = session.Profile;
+        server.KeyFile = "";
+        Settings.SaveServers(_servers);
+        Disconnect($"The key TalkTerm logged in with was deleted from {server.Name}, so it now logs in with {server.User}'s password. Connect again to type it.");
+        MessageBox.Show(this, _status.Text, "TalkTerm", MessageBoxButtons.OK, MessageBoxIcon.Information);
+    }
+
+    private void CreateKey()
+    {
+        try
+        {
+            string path = KeyTools.CreateKey();
+            Log.Info("Created an SSH key.");
+            MessageBox.Show(this, $"Created a new SSH key at {path}, with its public half in {path}.pub. New servers use it.",
+                "TalkTerm", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "CreateKey");
+            ShowError(ex.Message);
+        }
+    }
+
+    /// <summary>Backs up a key (picked when none is given) to a file the user chooses. True when it was saved.</summary>
+    private bool BackUpKey(string? key)
+    {
+        key ??= KeyPickerDialog.Pick(this, "Back up a key", "&Key to back up:");
+        if (key is null) return false;
+        if (BackupPassphraseDialog.Ask(this) is not { } passphrase) return false;
+        using var dialog = new SaveFileDialog { Title = "Save the key backup", FileName = Path.GetFileName(key), OverwritePrompt = true };
+        if (dialog.ShowDialog(this) != DialogResult.OK) return false;
+        try
+        {
+            KeyTools.Backup(key, dialog.FileName, passphrase);
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "BackUpKey");
+            ShowError("Could not back up the key:\n" + ex.Message);
+            return false;
+        }
+        Tell($"Saved the backup of {Path.GetFileName(key)} to {dialog.FileName}" + (passphrase.Length > 0 ? ", protected by its passphrase." : ", without a passphrase."));
+        return true;
+    }
+
+    private void RestoreKey()
+    {
+        using var dialog = new OpenFileDialog { Title = "Choose the key backup" };
+        if (dialog.ShowDialog(this) != DialogResult.OK) return;
+        string passphrase = "";
+        if (!KeyTools.Opens(dialog.FileName, ""))
+        {
+            string prompt = "Passphrase of the backup:";
+            while (true)
+            {
+                if (PasswordDialog.AskOnce(this, "Restore a key", prompt) is not { } typed) return;
+                if (KeyTools.Opens(dialog.FileName, typed)) { passphrase = typed; break; }
+                prompt = "That passphrase doesn't open the backup. Type it again:";
+                Say(prompt);
+            }
+        }
+        try
+        {
+            string path = KeyTools.Restore(dialog.FileName, passphrase);
+            Log.Info("Restored an SSH key.");
+            MessageBox.Show(this, $"Restored the key to {path}.", "TalkTerm", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "RestoreKey");
+            ShowError(ex.Message);
+        }
     }
 
     /// <summary>After a crash: offers to send a problem report with the error through the feedback form.</summary>
