@@ -19,7 +19,7 @@ trap stop EXIT
 home=$(mktemp -d)
 runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3" -name xunit.console.exe -path '*net48*' | head -1)
 set +e
-HOME="$home" XDG_CONFIG_HOME="$home/.config" LD_LIBRARY_PATH="$PWD/stubs" xvfb-run -a mono "$runner" build/tests/TalkTerm.Tests.dll -noshadow | tee build/test.log
+HOME="$home" XDG_CONFIG_HOME="$home/.config" LD_LIBRARY_PATH="$PWD/stubs" xvfb-run -a mono "$runner" build/tests/TalkTerm.Tests.dll -noshadow -noappdomain | tee build/test.log
 set -e
 rm -rf "$home"
 line=$(grep -E 'Total: [0-9]+' build/test.log | tail -1)

@@ -6,7 +6,7 @@ namespace TalkTerm.Tests;
 /// <summary>The stand-in site (stubs/site.py), started and stopped by its process for a test; test.sh has run its setup.</summary>
 sealed class Site : IDisposable
 {
-    public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../stubs"));
+    public static readonly string Stubs = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Site).Assembly.Location)!, "../../stubs"));
     public static readonly string Data = Path.Combine(Path.GetTempPath(), "talkterm-site-" + Guid.NewGuid().ToString("N"));
     private readonly Process _process;
 
