@@ -44,7 +44,7 @@ public sealed class MainForm : Form
     private readonly ToolStripMenuItem _disconnectItem = new("&Disconnect") { ShortcutKeys = Keys.Control | Keys.Shift | Keys.D, Enabled = false };
 
     private readonly ToolStripMenuItem _nanoItem = new("Edit a file with &nano...");
-    private readonly ToolStripMenuItem _filesMenu = new("Server &files");
+    private readonly ToolStripMenuItem _filesMenu = new("Server fi&les");
     private readonly NotifyIcon _tray = new() { Text = "TalkTerm", Icon = SystemIcons.Application };
     private bool _exiting;
     /// <summary>The shell's working directory as it reports it (OSC 7).</summary>
@@ -71,7 +71,7 @@ public sealed class MainForm : Form
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
         buttons.Controls.AddRange([add, edit, remove]);
         _serverPanel.Controls.Add(_serverList);
-        _serverPanel.Controls.Add(new Label { Text = "&Servers:", Dock = DockStyle.Top, AutoSize = true });
+        _serverPanel.Controls.Add(new Label { Text = "Ser&vers:", Dock = DockStyle.Top, AutoSize = true });
         _serverPanel.Controls.Add(buttons);
         _serverList.KeyDown += (_, e) =>
         {
@@ -148,10 +148,6 @@ public sealed class MainForm : Form
         menu.Items.Add(help);
         ApplyMenus();
 
-        var trayMenu = new ContextMenuStrip();
-        trayMenu.Items.Add(new ToolStripMenuItem("&Show TalkTerm", null, (_, _) => ShowFromTray()));
-        trayMenu.Items.Add(new ToolStripMenuItem("E&xit", null, (_, _) => { _exiting = true; ShowFromTray(); Close(); }));
-        _tray.ContextMenuStrip = trayMenu;
         // Enter on the icon in the tray comes as a click.
         _tray.Click += (_, _) => ShowFromTray();
         _tray.DoubleClick += (_, _) => ShowFromTray();
@@ -241,17 +237,23 @@ public sealed class MainForm : Form
                 (_, _) => SendToShell(EditCommands.ServerFile(f.Path, _prefs.UseSudo))));
     }
 
-    /// <summary>Types a command into the shell; says so when there is no connection.</summary>
+    /// <summary>The session, or null after saying that this needs a connection.</summary>
+    private SshSession? Connection()
+    {
+        if (_session is null) MessageBox.Show(this, "Connect to a server first.", "TalkTerm", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        return _session;
+    }
+
+    /// <summary>Types a command into the shell, when connected.</summary>
     private void SendToShell(string command)
     {
-        if (_session is null) { MessageBox.Show(this, "Connect to a server first.", "TalkTerm", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-        SendCommand(command);
+        if (Connection() is not null) SendCommand(command);
     }
 
     private void EditWithNano()
     {
-        if (_session is null) { SendToShell(""); return; }
-        if (NanoDialog.Ask(this, _prefs.UseSudo) is { } answer) SendToShell(EditCommands.Nano(answer.Path, answer.Sudo));
+        if (Connection() is null) return;
+        if (NanoDialog.Ask(this, _prefs.UseSudo) is { } answer) SendCommand(EditCommands.Nano(answer.Path, answer.Sudo));
     }
 
     /// <summary>
@@ -328,7 +330,13 @@ public sealed class MainForm : Form
                 Tell($"Connecting to {server.Name}...");
                 var terminal = new Terminal(24, 80);
                 var session = new SshSession(server, password, AskHostKey);
-                session.Output += text => BeginInvoke(new Action(() => { if (_session == session) Feed(text); }));
+                // Output that comes before Connected has run is kept for it.
+                var early = new System.Text.StringBuilder();
+                session.Output += text => BeginInvoke(new Action(() =>
+                {
+                    if (_session == session) Feed(text);
+                    else if (_session is null) early.Append(text);
+                }));
                 session.Closed += reason => BeginInvoke(new Action(() => { if (_session == session) Disconnect(reason); }));
                 try
                 {
@@ -351,6 +359,7 @@ public sealed class MainForm : Form
                 }
                 if (remember) CredentialStore.Save(server.CredentialTarget, server.User, password!);
                 Connected(session, terminal);
+                Feed(early.ToString());
                 return;
             }
         }
@@ -603,7 +612,7 @@ public sealed class MainForm : Form
 
     private void ShowUsers()
     {
-        if (_session is not { } session) { SendToShell(""); return; }
+        if (Connection() is not { } session) return;
         if (!ServerUsersWindow.Show(this, new ServerAdmin(session))) return;
         // The key TalkTerm logged in with is gone from the server: password login from now on.
         var server = session.Profile;
