@@ -68,10 +68,12 @@ public sealed class MainForm : Form
         add.Click += (_, _) => AddServer();
         edit.Click += (_, _) => EditServer();
         remove.Click += (_, _) => RemoveServer();
-        var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
+        var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, TabIndex = 2 };
         buttons.Controls.AddRange([add, edit, remove]);
+        // A label's access key moves to the next control in tab order: each label comes before what it names.
+        _serverList.TabIndex = 1;
         _serverPanel.Controls.Add(_serverList);
-        _serverPanel.Controls.Add(new Label { Text = "Ser&vers:", Dock = DockStyle.Top, AutoSize = true });
+        _serverPanel.Controls.Add(new Label { Text = "Ser&vers:", Dock = DockStyle.Top, AutoSize = true, TabIndex = 0 });
         _serverPanel.Controls.Add(buttons);
         _serverList.KeyDown += (_, e) =>
         {
@@ -88,7 +90,7 @@ public sealed class MainForm : Form
         serverMenu.Items.Add(new ToolStripMenuItem("&Forget saved password", null, (_, _) => ForgetPassword()));
         _serverList.ContextMenuStrip = serverMenu;
 
-        var commandRow = new TableLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, ColumnCount = 2 };
+        var commandRow = new TableLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, ColumnCount = 2, TabIndex = 2 };
         commandRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         commandRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         commandRow.Controls.Add(new Label { Text = "Co&mmand:", AutoSize = true, Anchor = AnchorStyles.Left });
@@ -102,8 +104,9 @@ public sealed class MainForm : Form
             if (EditCommands.EditTarget(line) is { } file) Edit(file);
             else SendCommand(line);
         };
+        _output.TabIndex = 1;
         _novicePanel.Controls.Add(_output);
-        _novicePanel.Controls.Add(new Label { Text = "&Output:", Dock = DockStyle.Top, AutoSize = true });
+        _novicePanel.Controls.Add(new Label { Text = "&Output:", Dock = DockStyle.Top, AutoSize = true, TabIndex = 0 });
         _novicePanel.Controls.Add(commandRow);
         _terminalPanel.Controls.Add(_novicePanel);
         _terminalPanel.Controls.Add(_screenBox);
@@ -315,7 +318,7 @@ public sealed class MainForm : Form
         if (_session is not null || _connecting || SelectedServer is not { } server) return;
         bool useKey = !string.IsNullOrWhiteSpace(server.KeyFile);
         string? password = useKey ? null : CredentialStore.Read(server.CredentialTarget);
-        bool remember = false;
+        bool remember = false, saved = password is not null;
         _connecting = true;
         try
         {
@@ -323,36 +326,40 @@ public sealed class MainForm : Form
             {
                 if (!useKey && password is null)
                 {
-                    var answer = PasswordDialog.Ask(this, $"Password for {server.User}@{server.Host}:");
+                    var answer = PasswordDialog.Ask(this, $"Password for {server.User}@{server.Host}:", remember);
                     if (answer is null) { Tell("Not connected."); return; }
                     (password, remember) = (answer.Value.Password, answer.Value.Remember);
                 }
                 Tell($"Connecting to {server.Name}...");
                 var terminal = new Terminal(24, 80);
-                var session = new SshSession(server, password, AskHostKey);
+                SshSession? session = null;
                 // Output that comes before Connected has run is kept for it.
                 var early = new System.Text.StringBuilder();
-                session.Output += text => BeginInvoke(new Action(() =>
-                {
-                    if (_session == session) Feed(text);
-                    else if (_session is null) early.Append(text);
-                }));
-                session.Closed += reason => BeginInvoke(new Action(() => { if (_session == session) Disconnect(reason); }));
                 try
                 {
+                    // A key file that can't be loaded throws here, and is answered as any other connect error.
+                    session = new SshSession(server, password, AskHostKey);
+                    session.Output += text => BeginInvoke(new Action(() =>
+                    {
+                        if (_session == session) Feed(text);
+                        else if (_session is null) early.Append(text);
+                    }));
+                    session.Closed += reason => BeginInvoke(new Action(() => { if (_session == session) Disconnect(reason); }));
                     await Task.Run(() => session.Connect(80, 24));
                 }
                 catch (SshAuthenticationException)
                 {
-                    session.Dispose();
+                    session?.Dispose();
                     if (useKey) { ShowError($"{server.Name} refused the key {server.KeyFile}."); return; }
                     ShowError($"{server.Name} refused the password. Type it again.");
+                    // A refused saved password: the new one replaces it unless the box is unticked.
+                    if (saved) (remember, saved) = (true, false);
                     password = null;
                     continue;
                 }
                 catch (Exception ex)
                 {
-                    session.Dispose();
+                    session?.Dispose();
                     Log.Error(ex, "Connect");
                     ShowError($"Could not connect to {server.Name}:\n{ex.Message}");
                     return;
@@ -749,7 +756,7 @@ public sealed class MainForm : Form
         if (UpdateDownloadDialog.Download(this, info) is not { } path) return;
         try
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = false });
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
         }
         catch (Exception ex)
         {

@@ -55,11 +55,11 @@ public static class ScreenReader
             // and that must happen inside this try.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             void Raise() =>
-            target.AccessibilityObject.RaiseAutomationNotification(
-                System.Windows.Forms.Automation.AutomationNotificationKind.Other,
-                interrupt ? System.Windows.Forms.Automation.AutomationNotificationProcessing.ImportantMostRecent
-                          : System.Windows.Forms.Automation.AutomationNotificationProcessing.All,
-                text);
+                target.AccessibilityObject.RaiseAutomationNotification(
+                    System.Windows.Forms.Automation.AutomationNotificationKind.Other,
+                    interrupt ? System.Windows.Forms.Automation.AutomationNotificationProcessing.ImportantMostRecent
+                              : System.Windows.Forms.Automation.AutomationNotificationProcessing.All,
+                    text);
             Raise();
         }
         catch (Exception) { /* No screen reader present - nothing to announce. */ }

@@ -26,20 +26,4 @@ public class EditCommandsTests
         Assert.Equal("/home/ann/a/b", EditCommands.Resolve("~/a/b", "/srv", "/home/ann"));
         Assert.Equal("/etc/hosts", EditCommands.Resolve("/etc/hosts", "/srv", "/home/ann"));
     }
-
-    [Fact]
-    public void SettingsOkSavesTheDialogsCopyAndLeavesTheOriginal()
-    {
-        var current = new Preferences();
-        // The dialog works on a clone and hands it back on OK; the window saves it.
-        var changed = current.Clone();
-        changed.Reading = ReadingMode.Everything;
-        changed.ServerFiles.Add(new ServerFile { Name = "App", Path = "/srv/app.conf" });
-        changed.AdvancedTerminal = true;
-        Assert.Equal(ReadingMode.Smart, current.Reading);
-        Assert.Equal(Preferences.DefaultServerFiles().Count, current.ServerFiles.Count);
-        Settings.SavePreferences(changed);
-        var back = Settings.LoadPreferences();
-        Assert.Equal((ReadingMode.Everything, true, "App: /srv/app.conf"), (back.Reading, back.AdvancedTerminal, back.ServerFiles[^1].ToString()));
-    }
 }

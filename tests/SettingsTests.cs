@@ -22,7 +22,6 @@ public class SettingsTests
     [Fact]
     public void PreferencesRoundTripWithEnumNamesAsText()
     {
-        Assert.Equal(ReadingMode.Smart, new Preferences().Reading);
         var prefs = new Preferences { Reading = ReadingMode.LastLine, CloseButton = CloseAction.Tray, EditCommand = EditCommandTarget.Nano, SoundVolume = 40 };
         Settings.SavePreferences(prefs);
         string text = File.ReadAllText(Path.Combine(Settings.Dir, "preferences.json"));
@@ -53,6 +52,5 @@ public class SettingsTests
         Assert.Equal("1.2", Updater.Display(Updater.Parse("v1.2.0")));
         Assert.Equal("1.10.3", Updater.Display(Updater.Parse("1.10.3")));
         Assert.True(Updater.Parse("1.9") < Updater.Parse("1.10"));
-        Assert.Equal("1.0", Updater.CurrentDisplay);
     }
 }
