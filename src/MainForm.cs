@@ -26,6 +26,8 @@ public sealed class MainForm : Form
         Font = new Font(FontFamily.GenericMonospace, 10f), AccessibleName = "Output",
     };
     private readonly TextBox _command = new() { Dock = DockStyle.Fill, AccessibleName = "Command" };
+    /// <summary>The unfinished line shown at the end of the Output box.</summary>
+    private string _shownLine = "";
 
     // The advanced terminal, and full-screen programs in either mode: every key goes to the server.
     private readonly TerminalBox _screenBox = new()
@@ -399,7 +401,8 @@ public sealed class MainForm : Form
         _terminal = terminal;
         terminal.LineCommitted += line =>
         {
-            _output.AppendText(line + "\r\n");
+            ShowCurrentLine(line + "\r\n");
+            _shownLine = "";
             _history.Add(line);
             if (_history.Count > 1000) _history.RemoveAt(0);
         };
@@ -409,6 +412,7 @@ public sealed class MainForm : Form
         _reader = new OutputReader(terminal, () => _prefs);
         _reader.Speak += (text, interrupt) => Say(text, interrupt);
         _output.Clear();
+        _shownLine = "";
         _history.Clear();
         _review = false;
         _serverPanel.Visible = false;
@@ -426,10 +430,20 @@ public sealed class MainForm : Form
     {
         if (_terminal is null) return;
         _terminal.Feed(text);
+        if (!_terminal.AltScreen) ShowCurrentLine(_terminal.CurrentLine);
         UpdateScreen();
         _reader?.OutputArrived();
         _quiet.Stop();
         _quiet.Start();
+    }
+
+    /// <summary>The Output box: the line the server is still writing (the prompt, or a question), replaced as it changes.</summary>
+    private void ShowCurrentLine(string text)
+    {
+        if (text == _shownLine) return;
+        _output.Select(_output.TextLength - _shownLine.Length, _shownLine.Length);
+        _output.SelectedText = text;
+        _shownLine = text;
     }
 
     /// <summary>

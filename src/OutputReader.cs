@@ -59,7 +59,8 @@ public sealed class OutputReader
         if (!Reading) return;
         switch (_prefs().Reading)
         {
-            case ReadingMode.Everything: Say(line, false); break;
+            // A question read while it waited isn't read again once answered.
+            case ReadingMode.Everything when _lastQuestion.Length == 0 || !line.StartsWith(_lastQuestion): Say(line, false); break;
             case ReadingMode.Smart when ErrorWords.IsMatch(line): Say(line, false); break;
         }
     }
@@ -89,7 +90,8 @@ public sealed class OutputReader
     {
         if (_terminal.AltScreen) { ScreenPause(); return; }
         string current = _terminal.CurrentLine.TrimEnd();
-        bool atPrompt = Prompt.IsMatch(current) && !IsQuestion(current);
+        // A progress line that pauses at a percentage isn't the prompt; zsh's bare "%" is.
+        bool atPrompt = Prompt.IsMatch(current) && !IsQuestion(current) && !Regex.IsMatch(current, Percent + "$");
         if (atPrompt) _prompt = _terminal.CurrentLine;
         bool fresh = _newSincePause;
         _newSincePause = false;
@@ -100,17 +102,13 @@ public sealed class OutputReader
                 string newest = current.Length > 0 && !atPrompt ? current : _newestLine;
                 if (newest.Length > 0) Say(newest, true);
                 break;
-            case ReadingMode.Smart:
-                if (!atPrompt && IsQuestion(current) && current != _lastQuestion)
-                {
-                    _lastQuestion = current;
-                    Say(current, true);
-                }
-                else if (atPrompt && _commandOutput.Count > 0)
-                {
-                    int n = _commandOutput.Count;
-                    Say($"{n} {(n == 1 ? "line" : "lines")}: {_commandOutput[^1]}", false);
-                }
+            case ReadingMode.Smart or ReadingMode.Everything when !atPrompt && IsQuestion(current) && current != _lastQuestion:
+                _lastQuestion = current;
+                Say(current, true);
+                break;
+            case ReadingMode.Smart when atPrompt && _commandOutput.Count > 0:
+                int n = _commandOutput.Count;
+                Say($"{n} {(n == 1 ? "line" : "lines")}: {_commandOutput[^1]}", false);
                 break;
         }
         if (atPrompt) { _commandOutput.Clear(); _lastQuestion = ""; }

@@ -35,6 +35,15 @@ public class ReadingTests
         r.Pause();
         Assert.Equal(["total 8", "-rw-r--r-- 1 tester tester 5 hosts", "-rw-r--r-- 1 tester tester 9 passwd"], spoken.Select(s => s.Text));
         Assert.All(spoken, s => Assert.False(s.Interrupt));
+
+        // A question that waits is read at the pause, interrupting, and not again once answered.
+        spoken.Clear();
+        Feed(t, r, "rm -i notes.txt\r\nrm: remove regular file 'notes.txt'? ");
+        r.Pause();
+        r.Pause();
+        Feed(t, r, "y\r\n" + Prompt);
+        r.Pause();
+        Assert.Equal([("rm: remove regular file 'notes.txt'?", true)], spoken);
     }
 
     [Fact]
@@ -80,6 +89,29 @@ public class ReadingTests
         Feed(t, r, "./install\r\n");
         foreach (var pct in new[] { 0, 3, 3, 10, 42, 45, 100 }) Feed(t, r, $"\rDownloading {pct}%");
         Assert.Equal(expected, spoken.Select(s => s.Text));
+    }
+
+    [Theory]
+    [InlineData(ReadingMode.Smart, new[] { "12 percent", "47 percent", "3 lines: Saved big.iso" })]
+    [InlineData(ReadingMode.LastLine, new[] { "big.iso   12%", "big.iso   47%", "Saved big.iso" })]
+    public void AProgressThatPausesAtAPercentageIsNotThePrompt(ReadingMode mode, string[] expected)
+    {
+        var (t, r, spoken) = Reader(new Preferences { Reading = mode });
+        Feed(t, r, "wget big.iso\r\nConnecting... connected.\r\nbig.iso   12%");
+        r.Pause();
+        Feed(t, r, "\rbig.iso   47%");
+        r.Pause();
+        Feed(t, r, "\rbig.iso  100%\r\nSaved big.iso\r\n" + Prompt);
+        r.Pause();
+        Assert.Equal(expected, spoken.Select(s => s.Text));
+
+        // zsh's prompt ends in a bare "%", and is still a prompt.
+        spoken.Clear();
+        Feed(t, r, "ls\r\nnotes.txt\r\nann@vm ~ % ");
+        r.Pause();
+        Feed(t, r, "pwd\r\n/home/ann\r\nann@vm ~ % ");
+        r.Pause();
+        Assert.Equal(mode == ReadingMode.Smart ? ["1 line: notes.txt", "1 line: /home/ann"] : ["notes.txt", "/home/ann"], spoken.Select(s => s.Text));
     }
 
     [Fact]
