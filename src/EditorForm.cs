@@ -97,6 +97,7 @@ public sealed class EditorForm : Form
 	{
 		// Undo the display CRLFs, then restore CRLF only if the file had it: "a\r\nb" saves as
 		// "a\nb" for an LF file.
+		string saving = _editor.Text;
 		string body = _editor.Text.Replace("\r\n", "\n");
 		if (_crlf) body = body.Replace("\n", "\r\n");
 		byte[] bytes = Encoding.UTF8.GetBytes(body);
@@ -115,7 +116,8 @@ public sealed class EditorForm : Form
 				"TalkTerm", MessageBoxButtons.OK, MessageBoxIcon.Error);
 			return false;
 		}
-		_dirty = false;
+		// Text typed while the upload ran isn't on the server yet, so it keeps the file dirty.
+		_dirty = _editor.Text != saving;
 		UpdateTitle();
 		_status.Text = "Saved " + _path + ".";
 		Announce("Saved " + Path.GetFileName(_path));
@@ -177,7 +179,7 @@ public sealed class EditorForm : Form
 				// A failed save is reported by SaveAsync itself; stay open rather than lose the
 				// text by closing.
 				e.Cancel = true;
-				if (await SaveAsync()) { _dirty = false; Close(); }
+				if (await SaveAsync()) Close();
 				return;
 			}
 			// Choosing No clears _dirty so the following close does not ask again.

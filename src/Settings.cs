@@ -62,12 +62,13 @@ public static class Settings
     {
         try
         {
-            // Keys map host to the stored key text. A damaged or missing file means no host is
-            // treated as known.
+            // Keys map host to the stored key text. A missing file means no host is known yet.
             if (File.Exists(HostKeysFile))
                 return JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(HostKeysFile)) ?? [];
         }
-        catch (Exception) { /* Start with none. */ }
+        // A damaged file is not taken as "none known": a changed key would then pass as new, and
+        // the next save would drop every other record. The check fails and the file stays as it is.
+        catch (Exception ex) { throw new IOException("The saved server keys in " + HostKeysFile + " could not be read: " + ex.Message, ex); }
         return [];
     }
 

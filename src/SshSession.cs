@@ -25,6 +25,7 @@ public sealed class SshSession : IDisposable
     private ShellStream? _shell;
     private SftpClient? _sftp;
     private volatile bool _closing;
+    private readonly object _closeLock = new();
 
     public SshSession(ServerProfile profile, string? password, HostKeyCheck hostKeyCheck)
     {
@@ -152,9 +153,9 @@ public sealed class SshSession : IDisposable
 
     private void Close(string reason)
     {
-        // After the first call, later calls return without raising Closed.
-        if (_closing) return;
-        _closing = true;
+        // After the first call, later calls return without raising Closed. The reader and the
+        // library's error thread can both get here, so the check and the set are one step.
+        lock (_closeLock) { if (_closing) return; _closing = true; }
         Closed?.Invoke(reason);
     }
 

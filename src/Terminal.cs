@@ -258,12 +258,14 @@ public sealed class Terminal
 
         switch (final)
         {
-            case 'A': _row = Math.Max(_top, _row - P(0, 1)); break;
-            case 'B': _row = Math.Min(_bottom, _row + P(0, 1)); break;
+            // Row moves stop at the scroll margins, but a cursor already outside the region (a
+            // status line, a title row) moves within the screen instead.
+            case 'A': _row = Math.Max(_row >= _top ? _top : 0, _row - P(0, 1)); break;
+            case 'B': _row = Math.Min(_row <= _bottom ? _bottom : Rows - 1, _row + P(0, 1)); break;
             case 'C': _col = Math.Min(Cols - 1, _col + P(0, 1)); break;
             case 'D': _col = Math.Max(0, _col - P(0, 1)); break;
-            case 'E': _row = Math.Min(_bottom, _row + P(0, 1)); _col = 0; break;
-            case 'F': _row = Math.Max(_top, _row - P(0, 1)); _col = 0; break;
+            case 'E': _row = Math.Min(_row <= _bottom ? _bottom : Rows - 1, _row + P(0, 1)); _col = 0; break;
+            case 'F': _row = Math.Max(_row >= _top ? _top : 0, _row - P(0, 1)); _col = 0; break;
             // Positions in sequences are 1-based. Column 1 becomes index 0, and out-of-range
             // values are clamped onto the grid.
             case 'G' or '`': _col = Math.Clamp(P(0, 1) - 1, 0, Cols - 1); break;

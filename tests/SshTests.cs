@@ -46,6 +46,16 @@ public class SshTests
         Assert.ThrowsAny<SshException>(() => second.Connect(80, 24));
         Assert.Equal("SHA256:an-older-key", shownOld);
         Assert.Equal("SHA256:an-older-key", Settings.LoadHostKeys()["[127.0.0.1]:2222"]);
+
+        // A damaged file (a cut-off write) doesn't make the server new: nothing is asked and the file stays.
+        string file = Path.Combine(Settings.Dir, "hostkeys.json"), damaged = "{\"[127.0.0.1]:2222\": \"SHA256:an-ol";
+        File.WriteAllText(file, damaged);
+        bool asked = false;
+        using var third = new SshSession(Server.Profile(), Server.Password, (_, _, _) => asked = true);
+        Assert.Throws<IOException>(() => third.Connect(80, 24));
+        Assert.False(asked);
+        Assert.Equal(damaged, File.ReadAllText(file));
+        File.Delete(file);
     }
 
     [Fact]

@@ -49,6 +49,9 @@ public class TerminalTests
         Assert.Equal(["top", "b", "c", "", "foot"], Rows(t));
         t.Feed("\x1b[2;1H\x1bM");
         Assert.Equal(["top", "", "b", "c", "foot"], Rows(t));
+        // Outside the region (a title above it, a status line below) the cursor moves within the screen.
+        t.Feed("\x1b[5;5H\x1b[B!\x1b[1;4H\x1b[A!");
+        Assert.Equal(["top!", "", "b", "c", "foot!"], Rows(t));
 
         // Deferred wrap: a full-width line doesn't add a blank one.
         t.Feed("\x1b[r\x1b[1;1H\x1b[2J" + new string('x', 20) + "y");
