@@ -43,7 +43,7 @@ public sealed class PasswordDialog : Form
         Control[] offered = offerRemember
             ? [label, _password, _remember, buttons]
             : [label, _password, buttons];
-        layout.Controls.AddRange([.. offered]);
+        layout.Controls.AddRange(offered);
         Controls.Add(layout);
     }
 

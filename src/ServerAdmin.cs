@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using Renci.SshNet;
 
 namespace TalkTerm;
 
@@ -356,7 +355,7 @@ public sealed class ServerAdmin(SshSession session)
 
         // Checked once per session with sudo -n, which fails instead of prompting; the answer is
         // then reused.
-        _sudoNeedsPassword ??= _session.Run("sudo -n true").Item1 != 0;
+        _sudoNeedsPassword ??= _session.Run("sudo -n true").Code != 0;
 
         // -n: never prompt - no password is needed here.
         if (_sudoNeedsPassword == false)

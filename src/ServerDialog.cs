@@ -84,17 +84,17 @@ public sealed class ServerDialog : Form
 		TableLayoutPanel grid = new() { AutoSize = true, ColumnCount = 2 };
 		// Labels and controls alternate in a two-column grid, so each pair must be added in this
 		// order to land on one row.
-		static void Row(string label, Control c, ref TableLayoutPanel grid)
+		static void Row(string label, Control c, TableLayoutPanel grid)
 		{
 			grid.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left });
 			grid.Controls.Add(c);
 		}
-		Row("&Name:", _name, ref grid);
-		Row("&Host:", _host, ref grid);
-		Row("P&ort:", _port, ref grid);
-		Row("&User:", _user, ref grid);
-		Row("&Log in with:", _login, ref grid);
-		Row("&Key file:", _keyFile, ref grid);
+		Row("&Name:", _name, grid);
+		Row("&Host:", _host, grid);
+		Row("P&ort:", _port, grid);
+		Row("&User:", _user, grid);
+		Row("&Log in with:", _login, grid);
+		Row("&Key file:", _keyFile, grid);
 		// Empty label fills the first column so the browse button sits under the key file box.
 		grid.Controls.Add(new Label());
 		grid.Controls.Add(_browse);

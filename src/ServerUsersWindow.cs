@@ -1,6 +1,3 @@
-using System.Drawing;
-using Renci.SshNet;
-
 namespace TalkTerm;
 
 /// <summary>

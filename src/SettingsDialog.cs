@@ -167,7 +167,7 @@ public sealed class SettingsDialog : Form
             packButtons);
 
         // General tab: terminal mode
-        Fill(_terminalMode, TerminalModes, _prefs.AdvancedTerminal != false ? 1 : 0);
+        Fill(_terminalMode, TerminalModes, _prefs.AdvancedTerminal ? 1 : 0);
         // When the window's X button is pressed.
         Fill(_closeAction, CloseChoices.Select(c => c.Label),
             Array.FindIndex(CloseChoices, c => c.Action == _prefs.CloseButton));

@@ -102,8 +102,8 @@ public sealed class Terminal
                     // An OSC ends with BEL or with ESC. After ESC, the next char is consumed
                     // whatever it is, normally the '\' of ST, and the collected text is
                     // dispatched.
-                    if (ch == (char)7) { _state = State.Ground; Osc(_seq.ToString()); }
-                    else if (ch == (char)27) _state = State.OscEscape;
+                    if (ch == '\a') { _state = State.Ground; Osc(_seq.ToString()); }
+                    else if (ch == '\e') _state = State.OscEscape;
                     else if (_seq.Length < 4096) _seq.Append(ch); // OSC 52 clipboard payloads can be long
                     break;
                 case State.OscEscape:
@@ -123,12 +123,12 @@ public sealed class Terminal
         {
             // A new sequence always starts with an empty buffer, so leftovers from a cut-off
             // sequence never leak into the next one.
-            case (char)27: _state = State.Escape; _seq.Clear(); break;
+            case '\e': _state = State.Escape; _seq.Clear(); break;
             case '\r': CarriageReturn(); break;
-            case '\n' or (char)11 or (char)12: LineFeed(); break;
-            case (char)8: Backspace(); break;
+            case '\n' or '\v' or '\f': LineFeed(); break;
+            case '\b': Backspace(); break;
             case '\t': Tab(); break;
-            case (char)7: break;
+            case '\a': break;
             default:
                 // Other C0 controls and DEL are dropped rather than printed.
                 if (c < 32 || c == 127) break;
